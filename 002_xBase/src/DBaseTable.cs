@@ -131,7 +131,7 @@ namespace xBase
                         // concatenate all index Fields on to the index key string
                         foreach (String indexField in indexFields)
                         {
-                            concatVal += ReadField(i, indexField).GetValue().ToString().Trim().ToUpper();
+                            concatVal += Convert.ToString(ReadField(i, indexField).GetValue()).Trim().ToUpper();
                         }
                         // key values must be unquie, if there are duplicates we just ignore them
                         // this way we can always retreive the first one in the database file
@@ -535,9 +535,8 @@ namespace xBase
         {
             headerBytes = dbByteData;
             headerFileType = dbByteData[0];
-            // Bytes 1 to 3 are taken directly as year, month and day, so the stored year byte is
-            // used as-is and is not offset from 1900.
-            headerLastUpdate = new DateTime(dbByteData[1], dbByteData[2], dbByteData[3]);
+            // Bytes 1 to 3 hold the year since 1900, the month and the day.
+            headerLastUpdate = new DateTime(1900 + dbByteData[1], dbByteData[2], dbByteData[3]);
             // Bytes 4 to 7 hold the record count, bytes 8 to 9 the data start and bytes 10 to 11
             // the record length.
             headerRecords = DBaseDataParser.ByteArrayToLong(dbByteData, 4, 4);
@@ -592,17 +591,12 @@ namespace xBase
         }
 
         /// <summary>
-        /// Record size is recalculated from the descriptors rather than taken from
-        /// headerRecordLength. For example, fields of length 10 and 8 give 1+10+8 = 19.
+        /// Record size is taken from headerRecordLength, so records keep their place after a
+        /// field descriptor is removed. For example, fields of length 10 and 8 give 1+10+8 = 19.
         /// </summary>
         private int getRecordByteSize()
         {
-            int ret = 1; // deleted row marker is a byte
-            foreach (DBaseFieldDescriptor fieldDescriptor in recordStructureArray)
-            {
-                ret += fieldDescriptor.GetFieldLength();
-            }
-            return ret;
+            return (int)headerRecordLength;
         }
 
         private long getRecordOffset(long recordIndex)

@@ -106,7 +106,7 @@ namespace xBase
                 object returnObject = null;
 
                 long offset = this.GetMemoOffset(pointerArray);
-                long length = this.GetDBTMemoLength(pointerArray);
+                long length = this.GetMemoLength(pointerArray);
 
                 // no data when offset is not positive
                 if (offset > 0)
@@ -518,8 +518,8 @@ namespace xBase
                         {
                             return objectArray;
                         }
-                        // A 2-byte value of 500 gives -12.
-                        objectArray[pos] = -512 + (int)DBaseDataParser.ByteArrayToLong(data,
+                        // A 2-byte value of 65524 gives -12.
+                        objectArray[pos] = -65536 + (int)DBaseDataParser.ByteArrayToLong(data,
                             arrayPosCounter, 2);
                         arrayPosCounter += 2;
                         break;
@@ -528,7 +528,8 @@ namespace xBase
                         {
                             return objectArray;
                         }
-                        string temp = DBaseDataParser.ByteArrayToString(data, arrayPosCounter, 2);
+                        objectArray[pos] = (int)DBaseDataParser.ByteArrayToLong(data,
+                            arrayPosCounter, 2);
                         arrayPosCounter += 2;
                         break;
                     case TYPE_INT_SHORT_NEGATIVE:
@@ -546,7 +547,7 @@ namespace xBase
                         {
                             return objectArray;
                         }
-                        objectArray[pos] = -256 + (int)DBaseDataParser.ByteArrayToLong(data,
+                        objectArray[pos] = (int)DBaseDataParser.ByteArrayToLong(data,
                             arrayPosCounter, 1);
                         arrayPosCounter += 1;
                         break;
