@@ -40,6 +40,18 @@ namespace Tests
 			return table;
 		}
 
+		/// <summary>
+		/// The values of the named fields, by default all six of CUSTOMER.
+		/// </summary>
+		private static object[] Values(DbaseRecordData record, params string[] names)
+		{
+			if (names.Length == 0)
+			{
+				names = new string[] { "NAME", "AGE", "PRICE", "BORN", "ACTIVE", "NOTES" };
+			}
+			return names.Select(name => record.GetField(name).GetValue()).ToArray();
+		}
+
 		[Fact]
 		public void DescribesTheTable()
 		{
@@ -79,7 +91,7 @@ namespace Tests
 
 			DbaseRecordData blank = table.ReadRecord(2);
 			Assert.Equal(new object[] { "alice", null, null, null, null, null },
-				new string[] { "NAME", "AGE", "PRICE", "BORN", "ACTIVE", "NOTES" }.Select(name => blank.GetField(name).GetValue()));
+				Values(blank));
 
 			DBaseException e = Assert.Throws<DBaseException>(() => table.ReadField(2, "colour"));
 			Assert.Equal("Field not found\r\n Table =\tCUSTOMER\r\n Field =\tCOLOUR\r\n Record =\t2", e.GetMessage());
@@ -154,7 +166,7 @@ namespace Tests
 			{
 				DbaseRecordData bob = table.ReadRecord(1);
 				Assert.Equal(new object[] { "Robert", 46, 3.25, new DateTime(1991, 2, 1), true, "a new memo for Bob" },
-					new string[] { "NAME", "AGE", "PRICE", "BORN", "ACTIVE", "NOTES" }.Select(name => bob.GetField(name).GetValue()));
+					Values(bob));
 				Assert.Equal("Alice likes long memo text here", table.ReadField(0, "NOTES").GetValue());
 				table.CloseFile();
 				table = Open("CUSTOMER");
@@ -183,7 +195,7 @@ namespace Tests
 			DbaseRecordData carol = table.ReadRecord(3);
 			Assert.False(carol.GetDeleted());
 			Assert.Equal(new object[] { "Carol", 52, null, new DateTime(1972, 12, 24), false, "Carol's memo" },
-				new string[] { "NAME", "AGE", "PRICE", "BORN", "ACTIVE", "NOTES" }.Select(name => carol.GetField(name).GetValue()));
+				Values(carol));
 		}
 
 		[Fact]
@@ -219,7 +231,7 @@ namespace Tests
 			DbaseRecordData bob = table.ReadRecord(1);
 			Assert.False(bob.GetFields().ContainsKey("PRICE"));
 			Assert.Equal(new object[] { "Bob", 45, new DateTime(2000, 2, 29), false, "short" },
-				new string[] { "NAME", "AGE", "BORN", "ACTIVE", "NOTES" }.Select(name => bob.GetField(name).GetValue()));
+				Values(bob, "NAME", "AGE", "BORN", "ACTIVE", "NOTES"));
 		}
 
 		[Fact]
