@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using xBase;
@@ -12,9 +13,11 @@ namespace Tests
 	public class VTableTests : IDisposable
 	{
 		private string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
+		private CultureInfo culture = CultureInfo.CurrentCulture;
 
 		public void Dispose()
 		{
+			CultureInfo.CurrentCulture = culture;
 			Directory.Delete(folder, true);
 		}
 
@@ -95,6 +98,9 @@ namespace Tests
 
 			DBaseException e = Assert.Throws<DBaseException>(() => table.ReadField(2, "colour"));
 			Assert.Equal("Field not found\r\n Table =\tCUSTOMER\r\n Field =\tCOLOUR\r\n Record =\t2", e.GetMessage());
+
+			TableFiles.WriteTable(Path.Combine(folder, "BIG.dbf"), 0x03, new string[] { "COUNT N 12 0" }, "  12345678901");
+			Assert.Equal(12345678901L, Open("BIG").ReadField(0, "COUNT").GetValue());
 		}
 
 		[Fact]
@@ -151,9 +157,11 @@ namespace Tests
 		[Fact]
 		public void UpdatesARecord()
 		{
+			CultureInfo.CurrentCulture = new CultureInfo("de-DE");
 			VTable table = OpenCustomers();
 			DbaseRecordData record = table.ReadRecord(1);
-			record.UpdateField("NAME", "Robert");
+			record.UpdateField("Name", "Robert");
+			record.UpdateField("price", 3.75);
 			record.GetField("age").SetNewValue(46);
 			record.GetField("BORN").StringToFieldData("01.02.1991");
 			record.GetField("NOTES").SetNewValue("a new memo for Bob");
@@ -165,11 +173,12 @@ namespace Tests
 			for (int pass = 0; pass < 2; pass++)
 			{
 				DbaseRecordData bob = table.ReadRecord(1);
-				Assert.Equal(new object[] { "Robert", 46, 3.25, new DateTime(1991, 2, 1), true, "a new memo for Bob" },
+				Assert.Equal(new object[] { "Robert", 46, 3.75, new DateTime(1991, 2, 1), true, "a new memo for Bob" },
 					Values(bob));
+				Assert.Equal(12.5, table.ReadField(0, "PRICE").GetValue());
 				Assert.Equal("Alice likes long memo text here", table.ReadField(0, "NOTES").GetValue());
 				table.CloseFile();
-				table = Open("CUSTOMER");
+				table.OpenFile();
 			}
 		}
 

@@ -223,12 +223,13 @@ namespace xBase
 			for (int i = 0; i < dos.Length; i++)
 			{
 				// Several dos codes share one win code, so only the first pairing is kept for each
-				// key; later duplicates are skipped in both directions.
+				// key; later duplicates are skipped in both directions. An ASCII win code such as
+				// 61 ('=') stands as it is when going to DOS.
 				if (_Dos2Win.ContainsKey("ENC_" + dos[i].ToString()) == false)
 				{
 					_Dos2Win.Add("ENC_" + dos[i].ToString(), win[i]);
 				}
-				if (_Win2Dos.ContainsKey("ENC_" + win[i].ToString()) == false)
+				if (win[i] > 127 && _Win2Dos.ContainsKey("ENC_" + win[i].ToString()) == false)
 				{
 					_Win2Dos.Add("ENC_" + win[i].ToString(), dos[i]);
 				}

@@ -156,13 +156,18 @@ namespace xBase
 			{
 				if (str.Equals("") == false)
 				{
-					// Precision 0 parses as int, otherwise as double; a bad value becomes 0 and an
-					// empty value stays null.
+					// Precision 0 parses as int (long when it does not fit), otherwise as double
+					// with a period for the decimal point; a bad value becomes 0 and an empty
+					// value stays null.
 					if (descriptor.GetFieldPresision() == 0)
 					{
 						try
 						{
 							parsedObject = int.Parse(str);
+						}
+						catch (OverflowException)
+						{
+							parsedObject = long.Parse(str);
 						}
 						catch
 						{
@@ -173,7 +178,7 @@ namespace xBase
 					{
 						try
 						{
-							parsedObject = double.Parse(str);
+							parsedObject = double.Parse(str, CultureInfo.InvariantCulture);
 						}
 						catch
 						{
@@ -259,7 +264,7 @@ namespace xBase
 		/// Formatted value of the field
 		/// </summary>
 		/// <returns>Formatted output</returns>
-		public string ToString()
+		public override string ToString()
 		{
 			string formatted = this.GetFieldDescription().GetFieldName() + " = ";
 			object fValue = this.GetValue();
@@ -411,7 +416,7 @@ namespace xBase
 				}
 				else
 				{
-					value = val.ToString();
+					value = Convert.ToString(val, CultureInfo.InvariantCulture);
 				}
 
 				// Values are left-aligned and padded with spaces; longer values are cut to the

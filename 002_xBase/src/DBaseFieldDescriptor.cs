@@ -141,7 +141,7 @@ namespace xBase
 			return fieldOffset;
 		}
 
-		public string ToString()
+		public override string ToString()
 		{
 			return fieldName + " , " + 
 				typeToText(fieldType) + " , " + 

@@ -144,7 +144,7 @@ namespace xBase
 		/// The table name
 		/// </summary>
 		/// <returns></returns>
-		public string ToString()
+		public override string ToString()
 		{
 			return tableName;
 		}

@@ -174,7 +174,6 @@ namespace xBase
             if (memoFile != null)
             {
                 memoFile.CloseFile();
-                memoFile = null;
             }
         }
 
@@ -212,10 +211,9 @@ namespace xBase
         }
 
         /// <summary>
-        /// This has no override keyword, so it hides object.ToString rather than overriding it, and
-        /// calls through an object reference won't reach it.
+        /// The table's name, fields, record count, last update and type.
         /// </summary>
-        public String ToString()
+        public override String ToString()
         {
             String outStr = "**********************";
             outStr += "\r\n" + GetTableName();
@@ -249,11 +247,9 @@ namespace xBase
         {
             foreach (DBaseFieldDescriptor fieldDescriptor in recordStructureArray)
             {
-                // This comparison is case-sensitive against the stored upper-case name, so a
-                // lower-case name matches nothing and nothing is removed. The break is needed,
-                // because removing from an ArrayList during foreach would make the next iteration
-                // throw.
-                if (fieldDescriptor.GetFieldName().Equals(fieldName))
+                // The name is upper-cased to match the stored name. The break is needed, because
+                // removing from an ArrayList during foreach would make the next iteration throw.
+                if (fieldDescriptor.GetFieldName().Equals(fieldName.ToUpper()))
                 {
                     recordStructureArray.Remove(fieldDescriptor);
                     recordStructureHash.Remove(fieldName.ToUpper());
@@ -543,7 +539,7 @@ namespace xBase
             headerDataOffset = DBaseDataParser.ByteArrayToLong(dbByteData, 8, 2);
             headerRecordLength = DBaseDataParser.ByteArrayToLong(dbByteData, 10, 2);
             headerTableFlag = dbByteData[28];
-            headerCodePageMarker = dbByteData[28];
+            headerCodePageMarker = dbByteData[29];
         }
 
         private void writeHeader(BinaryWriter writer)
@@ -567,6 +563,9 @@ namespace xBase
         {
             long byteCounter;
             long fieldOffset = 0;
+            // A reopened table reads its fields anew.
+            recordStructureArray.Clear();
+            recordStructureHash.Clear();
             // Steps in 32-byte descriptors while a full descriptor fits, so any shorter tail such
             // as the 0x0D terminator (and any trailing bytes) is skipped.
             for (byteCounter = 0; byteCounter <= dbByteData.Length - recordStructureLength; byteCounter += recordStructureLength)

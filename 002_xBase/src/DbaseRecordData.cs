@@ -42,11 +42,10 @@ namespace xBase
 		// update the field info
 		public void UpdateField(string fieldName, object fieldValue)
 		{
-			// Names are matched with exact case, unlike GetField; an unknown name is silently
-			// ignored.
-			if(fieldData.ContainsKey(fieldName))
+			// Names are upper-cased, as in GetField; an unknown name is silently ignored.
+			if(fieldData.ContainsKey(fieldName.ToUpper()))
 			{
-				((DBaseFieldData)fieldData[fieldName])
+				((DBaseFieldData)fieldData[fieldName.ToUpper()])
 					.SetNewValue(fieldValue);
 			}
 		}
@@ -80,7 +79,7 @@ namespace xBase
 			return field;
 		}
 
-		public string ToString()
+		public override string ToString()
 		{
 			string fieldText = "\r\n------------";
 			fieldText += "\r\n Rec " + recordIndex.ToString() + " Del " + isDeleted.ToString();
