@@ -34,9 +34,9 @@ namespace xBase
 			// give 0x0210 = 528.
 			for (long i = start; i < start + length; i++)
 			{
-				// The shifted byte is cast to int before being widened, so only up to four bytes
+				// The shifted byte is an int before it is widened, so only up to four bytes
 				// fit without the top byte turning the result negative.
-				result = result | (int)(byteArray[i] << shift);
+				result = result | (byteArray[i] << shift);
 				shift += 8;
 			}
 
@@ -75,7 +75,7 @@ namespace xBase
 			// index plus one, not a count from start.
 			for (long i = length - 1; i >= start; i--)
 			{
-				result = result | (int)(byteArray[i] << shift);
+				result = result | (byteArray[i] << shift);
 				shift += 8;
 			}
 			return result;
@@ -95,7 +95,7 @@ namespace xBase
 			// at start + length is least significant.
 			for (long i = start + length; i >= start + 1; i--)
 			{
-				result = result | (int)(byteArray[i] << shift);
+				result = result | (byteArray[i] << shift);
 				shift += 8;
 			}
 
@@ -132,7 +132,7 @@ namespace xBase
 
 			// Uses the system's default ANSI code page, so the text depends on the machine's
 			// locale; NUL padding becomes spaces before trimming.
-			return System.Text.Encoding.Default.GetString(toConvert).Replace('\0', ' ').Trim();
+			return Encoding.Default.GetString(toConvert).Replace('\0', ' ').Trim();
 		}
 
 		/// <summary>

@@ -122,7 +122,6 @@ namespace xBase
             {
                 try
                 {
-                    i = 0;
                     // Deleted records are indexed too, because the deleted marker is not checked
                     // here.
                     while (i < RecordCount())
@@ -269,7 +268,7 @@ namespace xBase
             {
                 try
                 {
-                    dbaseRecord.SetDeleted(this.ReadRecordLockField(recordIndex));
+                    dbaseRecord.SetDeleted(this.ReadRecordDeletedFlag(recordIndex));
 
                     // start parsing field level information
                     foreach (DBaseFieldDescriptor fieldDescriptor in recordStructureArray)
@@ -294,7 +293,7 @@ namespace xBase
             return dbaseRecord;
         }
 
-        private bool ReadRecordLockField(long recordIndex)
+        private bool ReadRecordDeletedFlag(long recordIndex)
         {
             bool deleted = false;
             if (recordIndex >= 0)

@@ -40,13 +40,11 @@ namespace xBase
         /// </summary>
         protected override void parseHeader(byte[] dbByteData)
         {
-            long byteOffset = 0;
-
             // parse the memo Header
             //
-            headerNextFreeBlock = DBaseDataParser.ByteArrayToLong(dbByteData, byteOffset, 3);
+            headerNextFreeBlock = DBaseDataParser.ByteArrayToLong(dbByteData, 0, 3);
             // The block size is taken from bytes 6-7 of the header.
-            headerBlockSize = DBaseDataParser.ByteArrayToLong(dbByteData, byteOffset + 6, 2);
+            headerBlockSize = DBaseDataParser.ByteArrayToLong(dbByteData, 6, 2);
 
         }
 
@@ -56,13 +54,11 @@ namespace xBase
         /// </summary>
         protected override void parseDBTHeader(byte[] dbByteData)
         {
-            long byteOffset = 0;
-
             // parse the DBT Header
             //
-            headerDBTRecords = DBaseDataParser.ByteArrayToLong(dbByteData, byteOffset, 3);
+            headerDBTRecords = DBaseDataParser.ByteArrayToLong(dbByteData, 0, 3);
             // This value scales block numbers in GetDBTMemoOffset.
-            headerDBTRecordSize = DBaseDataParser.ByteArrayToLongRightZero(dbByteData, byteOffset + 20, 2);
+            headerDBTRecordSize = DBaseDataParser.ByteArrayToLongRightZero(dbByteData, 20, 2);
         }
 
         /// <summary>
@@ -440,7 +436,7 @@ namespace xBase
             }
 
             // get the array's element count
-            int size = (int)data[arrayPosCounter + 1];
+            int size = data[arrayPosCounter + 1];
 
             object[] objectArray = new object[size];
 
@@ -455,7 +451,7 @@ namespace xBase
                 }
 
                 // get the element's data type identifier
-                int headerByte = (int)data[arrayPosCounter];
+                int headerByte = data[arrayPosCounter];
 
                 // move on to the next data type identifier -> the length of the element
                 arrayPosCounter++;
@@ -476,7 +472,7 @@ namespace xBase
                         }
                         // A string element is a length byte, one more byte, then the text. A
                         // 5-byte string advances the counter by 7.
-                        int stringSize = (int)data[arrayPosCounter];
+                        int stringSize = data[arrayPosCounter];
                         if (!hasBytes(data, stringSize + 2))
                         {
                             return objectArray;
@@ -559,7 +555,7 @@ namespace xBase
                         byte[] numArray = new byte[8];
                         // The first 2 of the 10 payload bytes are skipped; the next 8 are read as
                         // a double in machine byte order.
-                        System.Array.Copy(data, arrayPosCounter + 2, numArray, 0, 8);
+                        Array.Copy(data, arrayPosCounter + 2, numArray, 0, 8);
 
                         objectArray[pos] = BitConverter.ToDouble(numArray, 0);
 
